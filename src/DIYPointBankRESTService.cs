@@ -24,6 +24,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Xml.Linq;
 using System.Xml;
 using System.Xml.XPath;
+using Participant = Obvifen.MMS.Entities.PointsBank.Participant;
 
 namespace DIYPointBankREST
 {
