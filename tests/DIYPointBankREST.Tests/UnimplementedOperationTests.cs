@@ -1,9 +1,5 @@
-using System;
-using DIYPointBankREST;
 using MarsFramework;
-using MarsFramework.Entities;
 using MarsFramework.Interfaces;
-using Obvifen.MMS.Entities.Performance;
 using Obvifen.MMS.Entities.PointsBank;
 using Xunit;
 
@@ -16,15 +12,9 @@ namespace DIYPointBankREST.Tests
         {
             using (IPointsBankImpl adapter = new DIYPointBankRESTService())
             {
-                var result = adapter.IssuePoints(new ImplementationDataObject
-                {
-                    MethodData = new IssuePointsSearchOptions(),
-                    appData = new ApplicationData(),
-                    iEvent = new MMSEvent { TransactionID = Guid.NewGuid(), ClientName = "tests" }
-                });
+                var result = adapter.IssuePoints(TestHost.Data("any", new IssuePointsSearchOptions()));
 
-                Assert.Equal(5, result.status.StatusCode);
-                Assert.Equal("Not Implemented", result.status.StatusMessage);
+                TestHost.AssertStatus(ErrorFields.NOT_IMPLEMENTED, result.status);
             }
         }
     }
