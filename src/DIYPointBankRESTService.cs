@@ -751,7 +751,7 @@ namespace DIYPointBankREST
                 // still carried inside the returned object.
                 serviceCallStatus = PopulateStatus(ErrorFields.SUCCESS, new Dictionary<string, string>(), true);
             }
-            catch (TimeoutException timeoutException)
+            catch (AggregateException timeoutException) when (timeoutException.InnerException is System.Threading.Tasks.TaskCanceledException)
             {
                 UpdateProviderEvent(Mode.Error);
                 serviceCallStatus = PopulateStatus(ErrorFields.TIMEOUT, new Dictionary<string, string>(), true);
@@ -1108,7 +1108,7 @@ namespace DIYPointBankREST
 
                 serviceCallStatus = PopulateStatus(ErrorFields.SUCCESS, new Dictionary<string, string>(), true);
             }
-            catch (TimeoutException timeoutException)
+            catch (AggregateException timeoutException) when (timeoutException.InnerException is System.Threading.Tasks.TaskCanceledException)
             {
                 UpdateProviderEvent(Mode.Error);
                 serviceCallStatus = PopulateStatus(ErrorFields.TIMEOUT, new Dictionary<string, string>(), true);
@@ -1422,7 +1422,7 @@ namespace DIYPointBankREST
 
                 serviceCallStatus = PopulateStatus(ErrorFields.SUCCESS, new Dictionary<string, string>(), true);
             }
-            catch (TimeoutException timeoutException)
+            catch (AggregateException timeoutException) when (timeoutException.InnerException is System.Threading.Tasks.TaskCanceledException)
             {
                 UpdateProviderEvent(Mode.Error);
                 serviceCallStatus = PopulateStatus(ErrorFields.TIMEOUT, new Dictionary<string, string>(), true);
@@ -1739,7 +1739,7 @@ namespace DIYPointBankREST
 
                 serviceCallStatus = PopulateStatus(ErrorFields.SUCCESS, new Dictionary<string, string>(), true);
             }
-            catch (TimeoutException timeoutException)
+            catch (AggregateException timeoutException) when (timeoutException.InnerException is System.Threading.Tasks.TaskCanceledException)
             {
                 UpdateProviderEvent(Mode.Error);
                 serviceCallStatus = PopulateStatus(ErrorFields.TIMEOUT, new Dictionary<string, string>(), true);
@@ -2052,7 +2052,7 @@ namespace DIYPointBankREST
 
                 serviceCallStatus = PopulateStatus(ErrorFields.SUCCESS, new Dictionary<string, string>(), true);
             }
-            catch (TimeoutException timeoutException)
+            catch (AggregateException timeoutException) when (timeoutException.InnerException is System.Threading.Tasks.TaskCanceledException)
             {
                 UpdateProviderEvent(Mode.Error);
                 serviceCallStatus = PopulateStatus(ErrorFields.TIMEOUT, new Dictionary<string, string>(), true);
@@ -2747,10 +2747,9 @@ namespace DIYPointBankREST
 
                     //Removed the xml declaration
                     messagePayloadDetailsString = writer.ToString();
-                    // StringWriter reports UTF-16, so the declaration is '<?xml version="1.0"
-                    // encoding="utf-16"?>' (39 characters) plus a two-character CRLF newline, 41
-                    // in all. Any other declaration or newline length would cut into the payload.
-                    messagePayloadDetailsString = messagePayloadDetailsString.Substring(41);
+                    // The declaration ends at the first "?>"; the newline after it is CRLF on
+                    // Windows and LF under Mono, so it is trimmed whatever its length.
+                    messagePayloadDetailsString = messagePayloadDetailsString.Substring(messagePayloadDetailsString.IndexOf("?>") + 2).TrimStart();
 
                 }
             }

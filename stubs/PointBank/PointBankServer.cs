@@ -7,7 +7,6 @@ using System.Linq;
 using System.Net;
 using System.Text;
 using System.Threading;
-using System.Threading.Tasks;
 using DIYPointBankREST.ProviderObjects;
 using Newtonsoft.Json;
 
@@ -52,7 +51,7 @@ namespace PointBank
         public void Start()
         {
             listener.Start();
-            Task.Run(() =>
+            new Thread(() =>
             {
                 while (listener.IsListening)
                 {
@@ -67,7 +66,7 @@ namespace PointBank
                     }
                     ThreadPool.QueueUserWorkItem(_ => Handle(context));
                 }
-            });
+            }) { IsBackground = true }.Start();
         }
 
         public void Dispose()
