@@ -69,8 +69,10 @@ namespace PointBank
             }) { IsBackground = true }.Start();
         }
 
+        /// <summary>Stop before Close: Mono's Close alone leaves IsListening true.</summary>
         public void Dispose()
         {
+            listener.Stop();
             listener.Close();
         }
 

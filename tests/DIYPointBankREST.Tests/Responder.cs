@@ -9,6 +9,8 @@ namespace DIYPointBankREST.Tests
     internal sealed class Responder : IDisposable
     {
         private readonly HttpListener listener = new HttpListener();
+        private readonly ManualResetEvent closed = new ManualResetEvent(false);
+        private readonly Thread thread;
 
         public string Address { get; } = "http://127.0.0.1:" + LocalBank.FreePort() + "/";
 
@@ -16,14 +18,14 @@ namespace DIYPointBankREST.Tests
         {
             listener.Prefixes.Add(Address);
             listener.Start();
-            new Thread(() =>
+            thread = new Thread(() =>
             {
                 while (listener.IsListening)
                 {
                     try
                     {
                         var context = listener.GetContext();
-                        Thread.Sleep(delayMilliseconds);
+                        closed.WaitOne(delayMilliseconds);
                         context.Response.StatusCode = statusCode;
                         if (json != null)
                         {
@@ -38,12 +40,17 @@ namespace DIYPointBankREST.Tests
                         // The listener was closed, or the adapter gave up on the answer.
                     }
                 }
-            }) { IsBackground = true }.Start();
+            }) { IsBackground = true };
+            thread.Start();
         }
 
+        /// <summary>Ends the delay too, so that no thread outlives the test.</summary>
         public void Dispose()
         {
+            closed.Set();
+            listener.Stop();
             listener.Close();
+            thread.Join();
         }
     }
 }
