@@ -27,6 +27,10 @@ namespace DIYPointBankREST.Tests
             bank = new TestBank(address, Attributes(extraAttributes ?? new Dictionary<string, string>()), certificateRequired);
         }
 
+        /// <summary>
+        /// The operations' URIs and service ids, then the extra rows, then a 5 s TimeOut; the
+        /// adapter takes the first row of a name, so an extra TimeOut row wins.
+        /// </summary>
         public static IEnumerable<KeyValuePair<string, string>> Attributes(IEnumerable<KeyValuePair<string, string>> extraAttributes)
         {
             var attributes = new List<KeyValuePair<string, string>>
