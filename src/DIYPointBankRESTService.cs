@@ -763,6 +763,13 @@ namespace DIYPointBankREST
                 serviceCallStatus = PopulateStatus(ErrorFields.SUBSYTEM_EXCEPTION, new Dictionary<string, string>(), true);
                 EventServiceHelper.MakeLogEntry("ProcessingError", providerEvent, systemException, AppDomain.CurrentDomain.FriendlyName, Severity.Critical);
             }
+            finally
+            {
+                if (client != null)
+                {
+                    client.Dispose();
+                }
+            }
 
             return pointBankPointBalanceResponse;
         }
@@ -1120,6 +1127,13 @@ namespace DIYPointBankREST
                 serviceCallStatus = PopulateStatus(ErrorFields.SUBSYTEM_EXCEPTION, new Dictionary<string, string>(), true);
                 EventServiceHelper.MakeLogEntry("ProcessingError", providerEvent, systemException, AppDomain.CurrentDomain.FriendlyName, Severity.Critical);
             }
+            finally
+            {
+                if (client != null)
+                {
+                    client.Dispose();
+                }
+            }
 
             return pointBankAccountInfoResponse;
         }
@@ -1378,6 +1392,7 @@ namespace DIYPointBankREST
         {
             RedeemPointsResponse pointBankRedeemPointsResponse = null;
             serviceCallStatus = new ServiceStatus();
+            var client = (HttpClient)null;
 
             try
             {
@@ -1386,7 +1401,7 @@ namespace DIYPointBankREST
                 // Provider_Latency_Start
                 providerEvent.StartDateTime = DateTime.Now;
 
-                var client = BuildHttpClient(dIYPointBank, dIYPointBankAttributes);
+                client = BuildHttpClient(dIYPointBank, dIYPointBankAttributes);
 
                 HttpRequestMessage request = new HttpRequestMessage();
                 string jsonstrSend = serializer.Serialize(pointBankRedeemPointsRequest);
@@ -1433,6 +1448,13 @@ namespace DIYPointBankREST
                 UpdateProviderEvent(Mode.Error);
                 serviceCallStatus = PopulateStatus(ErrorFields.SUBSYTEM_EXCEPTION, new Dictionary<string, string>(), true);
                 EventServiceHelper.MakeLogEntry("ProcessingError", providerEvent, systemException, AppDomain.CurrentDomain.FriendlyName, Severity.Critical);
+            }
+            finally
+            {
+                if (client != null)
+                {
+                    client.Dispose();
+                }
             }
             return pointBankRedeemPointsResponse;
         }
@@ -1751,6 +1773,13 @@ namespace DIYPointBankREST
                 serviceCallStatus = PopulateStatus(ErrorFields.SUBSYTEM_EXCEPTION, new Dictionary<string, string>(), true);
                 EventServiceHelper.MakeLogEntry("ProcessingError", providerEvent, systemException, AppDomain.CurrentDomain.FriendlyName, Severity.Critical);
             }
+            finally
+            {
+                if (client != null)
+                {
+                    client.Dispose();
+                }
+            }
 
             return pointBankCancelPointsResponse;
         }
@@ -2008,6 +2037,7 @@ namespace DIYPointBankREST
         {
             ReturnPointsResponse pointBankReturnPointsResponse = null;
             serviceCallStatus = new ServiceStatus();
+            var client = (HttpClient)null;
 
             try
             {
@@ -2016,7 +2046,7 @@ namespace DIYPointBankREST
                 // Provider_Latency_Start
                 providerEvent.StartDateTime = DateTime.Now;
 
-                var client = BuildHttpClient(dIYPointBank, dIYPointBankAttributes);
+                client = BuildHttpClient(dIYPointBank, dIYPointBankAttributes);
 
                 HttpRequestMessage request = new HttpRequestMessage();
                 string jsonstrSend = serializer.Serialize(pointBankReturnPointsRequest);
@@ -2063,6 +2093,13 @@ namespace DIYPointBankREST
                 UpdateProviderEvent(Mode.Error);
                 serviceCallStatus = PopulateStatus(ErrorFields.SUBSYTEM_EXCEPTION, new Dictionary<string, string>(), true);
                 EventServiceHelper.MakeLogEntry("ProcessingError", providerEvent, systemException, AppDomain.CurrentDomain.FriendlyName, Severity.Critical);
+            }
+            finally
+            {
+                if (client != null)
+                {
+                    client.Dispose();
+                }
             }
             return pointBankReturnPointsResponse;
         }
@@ -2541,6 +2578,7 @@ namespace DIYPointBankREST
                     // The final true argument returns only certificates that pass chain
                     // validation, so an expired or untrusted certificate is not found.
                     var certCollection = store.Certificates.Find(X509FindType.FindBySubjectName, GetPointBankAttributeValueByCd("Cert_SubjectName", dIYPointBankAttributes), true);
+                    store.Close();
 
                     if (certCollection.Count > 0)
                     {
