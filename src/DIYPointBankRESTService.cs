@@ -684,7 +684,7 @@ namespace DIYPointBankREST
         {
             PointBalanceResponse pointBankPointBalanceResponse = null;
             serviceCallStatus = new ServiceStatus();
-            var client = (HttpClient)null;
+            HttpClient client = null;
 
             try
             {
@@ -1068,7 +1068,7 @@ namespace DIYPointBankREST
         {
             AccountInfoResponse pointBankAccountInfoResponse = null;
             serviceCallStatus = new ServiceStatus();
-            var client = (HttpClient)null;
+            HttpClient client = null;
 
             try
             {
@@ -1392,7 +1392,7 @@ namespace DIYPointBankREST
         {
             RedeemPointsResponse pointBankRedeemPointsResponse = null;
             serviceCallStatus = new ServiceStatus();
-            var client = (HttpClient)null;
+            HttpClient client = null;
 
             try
             {
@@ -1713,7 +1713,7 @@ namespace DIYPointBankREST
         {
             ReturnPointsResponse pointBankCancelPointsResponse = null;
             serviceCallStatus = new ServiceStatus();
-            var client = (HttpClient)null;
+            HttpClient client = null;
 
             try
             {
@@ -2037,7 +2037,7 @@ namespace DIYPointBankREST
         {
             ReturnPointsResponse pointBankReturnPointsResponse = null;
             serviceCallStatus = new ServiceStatus();
-            var client = (HttpClient)null;
+            HttpClient client = null;
 
             try
             {
@@ -2553,7 +2553,7 @@ namespace DIYPointBankREST
 
         private HttpClient BuildHttpClient(DIYPointBank dIYPointBank, List<DIYPointBankAttributes> dIYPointBankAttributes)
         {
-            var client = (HttpClient)null;
+            HttpClient client = null;
             string url = "";
             try
             {
