@@ -703,16 +703,14 @@ namespace DIYPointBankREST
                 // settings.
                 client = BuildHttpClient(dIYPointBank, dIYPointBankAttributes);
 
-                HttpRequestMessage request = new HttpRequestMessage();
                 string jsonstrSend = serializer.Serialize(pointBankPointBalanceRequest);
-                HttpContent c = new StringContent(jsonstrSend, Encoding.UTF8, "application/json");
-                request.Content = c;
+                HttpContent content = new StringContent(jsonstrSend, Encoding.UTF8, "application/json");
 
-                string RequestUri = (GetPointBankAttributeValueByCd("PointBalanceUri", dIYPointBankAttributes));
+                string requestUri = GetPointBankAttributeValueByCd("PointBalanceUri", dIYPointBankAttributes);
 
                 // The URI attribute may be relative, because it resolves against the client's
                 // BaseAddress (the bank's PointBankAddress). The call blocks on .Result.
-                HttpResponseMessage response = client.PostAsync(RequestUri, request.Content).Result;
+                HttpResponseMessage response = client.PostAsync(requestUri, content).Result;
                 // The body is read generically first so the same text can be deserialized as
                 // either the success type or the error type, depending on the status code.
                 dynamic apiResult = response.Content.ReadAsAsync<object>().Result;
@@ -1080,15 +1078,13 @@ namespace DIYPointBankREST
 
                 client = BuildHttpClient(dIYPointBank, dIYPointBankAttributes);
 
-                HttpRequestMessage request = new HttpRequestMessage();
                 string jsonstrSend = serializer.Serialize(pointBankAccountInfoRequest);
-                HttpContent c = new StringContent(jsonstrSend, Encoding.UTF8, "application/json");
-                request.Content = c;
+                HttpContent content = new StringContent(jsonstrSend, Encoding.UTF8, "application/json");
 
 
-                string RequestUri = (GetPointBankAttributeValueByCd("AccountInfoUri", dIYPointBankAttributes));
+                string requestUri = GetPointBankAttributeValueByCd("AccountInfoUri", dIYPointBankAttributes);
 
-                HttpResponseMessage response = client.PostAsync(RequestUri, request.Content).Result;
+                HttpResponseMessage response = client.PostAsync(requestUri, content).Result;
                 dynamic apiResult = response.Content.ReadAsAsync<object>().Result;
 
                 if (response.IsSuccessStatusCode)
@@ -1403,14 +1399,12 @@ namespace DIYPointBankREST
 
                 client = BuildHttpClient(dIYPointBank, dIYPointBankAttributes);
 
-                HttpRequestMessage request = new HttpRequestMessage();
                 string jsonstrSend = serializer.Serialize(pointBankRedeemPointsRequest);
-                HttpContent c = new StringContent(jsonstrSend, Encoding.UTF8, "application/json");
-                request.Content = c;
+                HttpContent content = new StringContent(jsonstrSend, Encoding.UTF8, "application/json");
 
-                string RequestUri = (GetPointBankAttributeValueByCd("RedeemPointsUri", dIYPointBankAttributes));
+                string requestUri = GetPointBankAttributeValueByCd("RedeemPointsUri", dIYPointBankAttributes);
 
-                HttpResponseMessage response = client.PostAsync(RequestUri, request.Content).Result;
+                HttpResponseMessage response = client.PostAsync(requestUri, content).Result;
                 dynamic apiResult = response.Content.ReadAsAsync<object>().Result;
 
                 if (response.IsSuccessStatusCode)
@@ -1727,14 +1721,12 @@ namespace DIYPointBankREST
 
                 client = BuildHttpClient(dIYPointBank, dIYPointBankAttributes);
 
-                HttpRequestMessage request = new HttpRequestMessage();
                 string jsonstrSend = serializer.Serialize(pointBankCancelPointsRequest);
-                HttpContent c = new StringContent(jsonstrSend, Encoding.UTF8, "application/json");
-                request.Content = c;
+                HttpContent content = new StringContent(jsonstrSend, Encoding.UTF8, "application/json");
 
-                string RequestUri = (GetPointBankAttributeValueByCd("ReturnPointsUri", dIYPointBankAttributes));
+                string requestUri = GetPointBankAttributeValueByCd("ReturnPointsUri", dIYPointBankAttributes);
 
-                HttpResponseMessage response = client.PostAsync(RequestUri, request.Content).Result;
+                HttpResponseMessage response = client.PostAsync(requestUri, content).Result;
                 dynamic apiResult = response.Content.ReadAsAsync<object>().Result;
 
                 if (response.IsSuccessStatusCode)
@@ -2048,14 +2040,12 @@ namespace DIYPointBankREST
 
                 client = BuildHttpClient(dIYPointBank, dIYPointBankAttributes);
 
-                HttpRequestMessage request = new HttpRequestMessage();
                 string jsonstrSend = serializer.Serialize(pointBankReturnPointsRequest);
-                HttpContent c = new StringContent(jsonstrSend, Encoding.UTF8, "application/json");
-                request.Content = c;
+                HttpContent content = new StringContent(jsonstrSend, Encoding.UTF8, "application/json");
 
-                string RequestUri = (GetPointBankAttributeValueByCd("ReturnPointsUri", dIYPointBankAttributes));
+                string requestUri = GetPointBankAttributeValueByCd("ReturnPointsUri", dIYPointBankAttributes);
 
-                HttpResponseMessage response = client.PostAsync(RequestUri, request.Content).Result;
+                HttpResponseMessage response = client.PostAsync(requestUri, content).Result;
                 dynamic apiResult = response.Content.ReadAsAsync<object>().Result;
 
                 if (response.IsSuccessStatusCode)
