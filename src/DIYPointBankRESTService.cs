@@ -1342,8 +1342,6 @@ namespace DIYPointBankREST
 
             try
             {
-                // Overwritten by the out parameter of the invoke call; this value is never read.
-                serviceCallStatus = new ServiceStatus();
                 redeemPointsSearchResult = new RedeemPointsSearchResult();
                 pointBankRedeemPointsResponse = InvokePointBankForRedeemPoints(pointBankRedeemPointsRequest, dIYPointBank, dIYPointBankAttributes, out serviceCallStatus);
 
@@ -2322,7 +2320,7 @@ namespace DIYPointBankREST
                                 // leftover braces are then stripped. For example, "Error
                                 // {ErrorCode}" with ErrorCode = "5" becomes "Error 5". Braces are
                                 // removed only when at least one parameter exists.
-                                statusMessage = statusMessage.Replace(string.Format("{0}", parameter.Key), parameter.Value);
+                                statusMessage = statusMessage.Replace(parameter.Key, parameter.Value);
                                 statusMessage = statusMessage.Replace("{", "");
                                 statusMessage = statusMessage.Replace("}", "");
                             }
@@ -2348,11 +2346,9 @@ namespace DIYPointBankREST
 
             try
             {
-                int errorCodeInt = errorCode;
-
                 // Maps point bank error codes 1 to 7 and 99 onto platform statuses. Every branch
                 // keeps the point bank's message as DisplayMessage.
-                switch (errorCodeInt)
+                switch (errorCode)
                 {
                     case 1: // Point Bank - ParticipantFieldMissingError; SERVICE SEL - ParticipantError
                         serviceStatus = PopulateStatus(ErrorFields.PARTICIPANT_ERROR, null, true);
@@ -2495,7 +2491,7 @@ namespace DIYPointBankREST
             }
         }
 
-        // Gets Get first value
+        // Gets the first value
         private string GetPointBankAttributeValueByCd(string attrCd, List<DIYPointBankAttributes> dIYPointBankAttributes)
         {
             string attrValue = string.Empty;
