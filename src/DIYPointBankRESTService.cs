@@ -2639,10 +2639,10 @@ namespace DIYPointBankREST
         private string MaskSensitiveInfo(string message)
         {
             var sensitiveInfo = string.Empty;
-            string[] arr = null, arrDetail = null;
-            string nameSpace = string.Empty, Xpath = string.Empty, strHitCount = string.Empty, value = string.Empty;
-            int unitDepth = 0;
-            string nodes = string.Empty;
+            string[] entries = null, entryParts = null;
+            string nameSpace = string.Empty, xpath = string.Empty, strDepth = string.Empty, action = string.Empty;
+            int depth = 0;
+            string maskedMessage = string.Empty;
             XElement rootNode;
             try
             {
@@ -2662,7 +2662,7 @@ namespace DIYPointBankREST
                     XmlReader reader = XmlReader.Create(new System.IO.StringReader(message));
 
                     if (ConfigurationManager.AppSettings["SensitiveInfo"] != null)
-                        sensitiveInfo = ConfigurationManager.AppSettings["SensitiveInfo"].ToString();
+                        sensitiveInfo = ConfigurationManager.AppSettings["SensitiveInfo"];
 
                     if (!string.IsNullOrWhiteSpace(sensitiveInfo) && reader != null)
                     {
@@ -2672,22 +2672,22 @@ namespace DIYPointBankREST
                         // "SensitiveInfo" holds entries separated by ';', each
                         // "namespace|xpath|depth|action". Entries with fewer than four parts, or
                         // with a non-numeric depth, are skipped.
-                        arr = sensitiveInfo.Split(';');
+                        entries = sensitiveInfo.Split(';');
 
-                        if (arr != null && arr.Length > 0)
+                        if (entries != null && entries.Length > 0)
                         {
-                            foreach (string strdetail in arr)
+                            foreach (string entry in entries)
                             {
-                                arrDetail = strdetail.Split('|');
-                                if (arrDetail != null && arrDetail.Length > 3)
+                                entryParts = entry.Split('|');
+                                if (entryParts != null && entryParts.Length > 3)
                                 {
-                                    nameSpace = arrDetail[0].ToString();
-                                    Xpath = arrDetail[1].ToString();
-                                    strHitCount = arrDetail[2].ToString();
-                                    value = arrDetail[3].ToString();
-                                    if (int.TryParse(strHitCount, out unitDepth))
+                                    nameSpace = entryParts[0];
+                                    xpath = entryParts[1];
+                                    strDepth = entryParts[2];
+                                    action = entryParts[3];
+                                    if (int.TryParse(strDepth, out depth))
                                     {
-                                        IEnumerable<XElement> aNodes;
+                                        IEnumerable<XElement> matchedNodes;
                                         if (!string.IsNullOrEmpty(nameSpace))
                                         {
                                             // The prefix "a" is rebound for each entry, so each
@@ -2696,27 +2696,27 @@ namespace DIYPointBankREST
                                             // Every step of the path gets the "a:" prefix and the
                                             // query is anchored anywhere in the tree. For example,
                                             // "Account/Password" becomes "//a:Account/a:Password".
-                                            Xpath = Xpath.Replace("/", "/a:");
+                                            xpath = xpath.Replace("/", "/a:");
 
-                                            aNodes = rootNode.XPathSelectElements("//a:" + Xpath, nameSpaceManager);
+                                            matchedNodes = rootNode.XPathSelectElements("//a:" + xpath, nameSpaceManager);
                                         }
                                         else
                                         {
-                                            aNodes = rootNode.XPathSelectElements(Xpath, nameSpaceManager);
+                                            matchedNodes = rootNode.XPathSelectElements(xpath, nameSpaceManager);
                                         }
 
-                                        if (aNodes != null)
+                                        if (matchedNodes != null)
                                         { 
                                             // Depth counts the element plus its ancestors, so the
                                             // root element is 1 and its direct child is 2. This
                                             // keeps a same-named element elsewhere in the tree
                                             // from being cleared.
-                                            var dNodes = aNodes.Where(xe => xe.AncestorsAndSelf().Count().Equals(unitDepth));
-                                            foreach (var node in dNodes)
+                                            var nodesAtDepth = matchedNodes.Where(xe => xe.AncestorsAndSelf().Count().Equals(depth));
+                                            foreach (var node in nodesAtDepth)
                                             {
                                                 // "CLEAR" is the only action; entries with any other
                                                 // action match elements but change nothing.
-                                                if (node != null && value == "CLEAR")
+                                                if (node != null && action == "CLEAR")
                                                 {
                                                     Clear(node);
                                                 }
@@ -2726,7 +2726,7 @@ namespace DIYPointBankREST
                                 }
                             }
                         }
-                        nodes = rootNode.ToString();
+                        maskedMessage = rootNode.ToString();
                     }
                 }
             }
@@ -2734,7 +2734,7 @@ namespace DIYPointBankREST
             {
                 //do nothing
             }
-            return nodes;
+            return maskedMessage;
         }
 
         private void Clear(XElement node)
